@@ -1,6 +1,7 @@
 using ConsoleApp1.Modules.Common;
 using Discord;
 using Discord.Commands;
+using Discord.Net.Rest;
 using Discord.WebSocket;
 using Microsoft.Extensions.DependencyInjection;
 using System;
@@ -27,7 +28,11 @@ namespace ConsoleApp1
             var _config = new DiscordSocketConfig
             {
                 MessageCacheSize = 100,
+                GatewayIntents = GatewayIntents.AllUnprivileged | GatewayIntents.GuildMembers | GatewayIntents.MessageContent,
             };
+            string apiUrl = Environment.GetEnvironmentVariable("DISCORD_API_URL");
+            if (apiUrl != null)
+                _config.RestClientProvider = url => DefaultRestClientProvider.Create()(apiUrl);
 
             _client = new DiscordSocketClient(_config);
             _commands = new CommandService();
@@ -38,7 +43,7 @@ namespace ConsoleApp1
                 .BuildServiceProvider();
 
             //Tokens and Modules here
-            string botToken = "Tokens";
+            string botToken = Environment.GetEnvironmentVariable("DISCORD_TOKEN");
 
             _client.UserJoined += AnnounceUserJoined;
             _client.UserLeft += AnnounceUserLeft;
@@ -61,13 +66,13 @@ namespace ConsoleApp1
         {
             var oldMsg = await arg1.GetOrDownloadAsync();
             var NewMsg = arg2.Content;
-            Console.WriteLine($"Before {NewMsg} => " + $"{oldMsg} edited");
+            Console.WriteLine($"Before {oldMsg} => " + $"{NewMsg} edited");
         }
 
         // User leaves the server
-        private async Task AnnounceUserLeft(SocketGuildUser user)
+        private async Task AnnounceUserLeft(SocketGuild guild, SocketUser user)
         {
-            var channel = user.Guild.GetTextChannel(386362147757752332);
+            var channel = guild.GetTextChannel(386362147757752332);
 
             await channel.SendMessageAsync($"{user.Username} has left us D:");
         }
@@ -82,8 +87,8 @@ namespace ConsoleApp1
             embedBuilder.WithTitle($"Welcome {user}!（＾_＾）! " + ":heart:")
                 .WithDescription($"Hello {user.Mention} " +
                                  "<:KannaWave:372561118025220096> ")
-                .AddInlineField("Make sure to check out the rules!<:RooYay:366578818552692736>",
-                                "Contact Faculty for any further questions")
+                .AddField("Make sure to check out the rules!<:RooYay:366578818552692736>",
+                                "Contact Faculty for any further questions", true)
                 .WithImageUrl("https://images-ext-2.discordapp.net/external/eNhtB1tGKWIcuU4YaNrBFSsu3pCS-5saPnPQYDO0oG0/https/fat.gfycat.com/BriefSafeFattaileddunnart.gif")
                 .WithColor(green);
 
@@ -100,7 +105,7 @@ namespace ConsoleApp1
         {
             _client.MessageReceived += HandleCommandAsync;
 
-            await _commands.AddModulesAsync(Assembly.GetEntryAssembly());
+            await _commands.AddModulesAsync(Assembly.GetEntryAssembly(), _services);
         }
 
         private async Task HandleCommandAsync(SocketMessage arg)
