@@ -31,6 +31,7 @@ JsonObject bot = null;
 WebSocket socket = null;
 var sending = new SemaphoreSlim(1);
 var sequence = 0;
+var intents = 0L;
 
 async Task Send(int op, JsonNode d, string t = null)
 {
@@ -48,6 +49,10 @@ async Task Send(int op, JsonNode d, string t = null)
 Task Dispatch(string t, JsonObject d)
 {
     d["guild_id"] = guildId;
+    // As on Discord: members' events need the GuildMembers intent, others' message text the MessageContent intent
+    if (t.StartsWith("GUILD_MEMBER") && (intents & 2) == 0) return Task.CompletedTask;
+    if (t.StartsWith("MESSAGE") && (intents & 1 << 15) == 0 && d["author"]["bot"] == null && !d["content"].ToString().Contains($"<@{bot["id"]}>"))
+        (d = (JsonObject)d.DeepClone())["content"] = "";
     return Send(0, d, t);
 }
 
@@ -65,8 +70,8 @@ api.MapPost("/channels/{channel}/messages", async (string channel, HttpRequest r
         ["content"] = body["content"]?.DeepClone() ?? "", ["embeds"] = body["embeds"]?.DeepClone() ?? new JsonArray()
     };
     messages[message["id"].ToString()] = message;
-    Console.WriteLine($"#{channels.GetValueOrDefault(channel, channel)} bot: {message["content"]} {message["embeds"].ToJsonString(printed)}");
     await Dispatch("MESSAGE_CREATE", message);
+    Console.WriteLine($"#{channels.GetValueOrDefault(channel, channel)} bot: {message["content"]} {message["embeds"].ToJsonString(printed)}");
     return message;
 });
 api.MapDelete("/channels/{channel}/messages/{id}", (string channel, string id) =>
@@ -89,6 +94,7 @@ app.Map("/gateway", async (HttpContext context) =>
         var op = (int)payload["op"];
         if (op == 1) await Send(11, null);
         if (op != 2) continue;
+        intents = (long)payload["d"]["intents"];
         var token = payload["d"]["token"].ToString().Split('.')[0];
         var botId = Encoding.UTF8.GetString(Convert.FromBase64String(token.PadRight((token.Length + 3) / 4 * 4, '=')));
         bot = new JsonObject { ["id"] = botId, ["username"] = "bot", ["bot"] = true };
