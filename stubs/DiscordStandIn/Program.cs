@@ -51,7 +51,7 @@ Task Dispatch(string t, JsonObject d)
     d["guild_id"] = guildId;
     // As on Discord: members' events need the GuildMembers intent, others' message text the MessageContent intent
     if (t.StartsWith("GUILD_MEMBER") && (intents & 2) == 0) return Task.CompletedTask;
-    if (t.StartsWith("MESSAGE") && (intents & 1 << 15) == 0 && d["author"]["bot"] == null && !d["content"].ToString().Contains($"<@{bot["id"]}>"))
+    if (t.StartsWith("MESSAGE") && (intents & 1 << 15) == 0 && d["author"]["bot"] == null && !d["content"].ToString().Contains($"<@{bot?["id"]}>"))
         (d = (JsonObject)d.DeepClone())["content"] = "";
     return Send(0, d, t);
 }
