@@ -155,7 +155,7 @@ namespace ConsoleApp1.Tests
             Type("erin: $ping", "owner: $help");
             Printed("Command can only be run by the owner of the bot.");
             Posted("First help menu");
-            Assert.DoesNotContain(both.Posted.Skip(posted), l => l.Contains("Pong!"));
+            lock (both.Posted) Assert.DoesNotContain(both.Posted.Skip(posted), l => l.Contains("Pong!"));
         }
 
         [Fact]
@@ -167,8 +167,8 @@ namespace ConsoleApp1.Tests
             Posted("bot: $ping");
             both.StandIn.StandardInput.WriteLine("owner: $help ping");
             Posted("ping help");
-            Assert.DoesNotContain(both.Posted.Skip(posted), l => l.Contains("Pong!"));
-            Assert.DoesNotContain(both.Printed.Skip(printed), l => l.Contains("owner of the bot"));
+            lock (both.Posted) Assert.DoesNotContain(both.Posted.Skip(posted), l => l.Contains("Pong!"));
+            lock (both.Printed) Assert.DoesNotContain(both.Printed.Skip(printed), l => l.Contains("owner of the bot"));
         }
 
         [Fact]
