@@ -11,16 +11,16 @@ namespace ConsoleApp1.Modules
         private Common_c common = new Common_c();
 
         [Command("say"), RequireOwner]
-        public async Task SayAsync([Remainder] string String)
+        public async Task SayAsync([Remainder] string text)
         {
             var embedBuilder = new EmbedBuilder();
-            embedBuilder.WithDescription(String)
+            embedBuilder.WithDescription(text)
                 .WithColor(common.okayColor);                
 
             await Context.Message.DeleteAsync();
             await ReplyAsync("", false, embedBuilder.Build());
 
-            Console.WriteLine(String);
+            Console.WriteLine(text);
 
             common.Log(Context);
         }
