@@ -82,7 +82,7 @@ namespace ConsoleApp1
         {
             var channel = user.Guild.GetTextChannel(313465176244355073);
             var embedBuilder = new EmbedBuilder();
-            var green = new Color(255, 250, 40);
+            var yellow = new Color(255, 250, 40);
 
             embedBuilder.WithTitle($"Welcome {user}!（＾_＾）! " + ":heart:")
                 .WithDescription($"Hello {user.Mention} " +
@@ -90,7 +90,7 @@ namespace ConsoleApp1
                 .AddField("Make sure to check out the rules!<:RooYay:366578818552692736>",
                                 "Contact Faculty for any further questions", true)
                 .WithImageUrl("https://images-ext-2.discordapp.net/external/eNhtB1tGKWIcuU4YaNrBFSsu3pCS-5saPnPQYDO0oG0/https/fat.gfycat.com/BriefSafeFattaileddunnart.gif")
-                .WithColor(green);
+                .WithColor(yellow);
 
             await channel.SendMessageAsync("", false, embedBuilder.Build());
         }
